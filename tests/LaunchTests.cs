@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using Xunit;
 
 namespace MceLauncher.Tests
@@ -64,8 +63,6 @@ namespace MceLauncher.Tests
             File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
             Assert.Equal("", Run(script, "/nav:4"));
-            for (int i = 0; i < 100 && !File.Exists(script + ".started"); i++)
-                Thread.Sleep(100);
             Assert.True(File.Exists(script + ".started"));
         }
 
