@@ -40,16 +40,13 @@ namespace MceLauncher
             }
 
             match = Regex.Match(arg, ArgumentPattern);
-            // Regex.Match on a failed match still reports Groups.Count 2, because the group count
-            // comes from the pattern, so this check never rejects bad input; match.Success is what
-            // tells a non-matching argument apart.
+            // A failed match is Match.Empty, which holds a single group, so this rejects an argument
+            // that does not fit the pattern.
             if (match.Groups.Count != 2 ) {
                 PrintUsageInfo();
                 return;
             }
 
-            // On a non-match this is an empty string, so the lookup uses key "" and, with no such
-            // setting, prints "No path defined for".
             string appsetKey = match.Groups[1].Value;
             string exePath = ConfigurationManager.AppSettings[appsetKey];
             if(exePath == null) {
